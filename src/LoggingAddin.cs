@@ -151,11 +151,9 @@ namespace LL.EALogging
 			LogCall(repository);
 		}
 
-		/// <summary>
-		/// This handler logs nothing.
-		/// </summary>
 		public void EA_OnPostInitialized(Repository repository)
 		{
+			LogCall(repository);
 		}
 
 		public bool EA_OnPostTransform(Repository repository, EventProperties info)
@@ -271,14 +269,13 @@ namespace LL.EALogging
 		}
 
 		/// <summary>
-		/// This handler returns false while the EA_OnPreNew and EA_OnPreDelete handlers return
-		/// true.
+		/// Returns true like the other Pre handlers, so that EA goes on with the drop itself.
 		/// </summary>
 		public bool EA_OnPreDropFromTree(Repository repository, EventProperties info)
 		{
 			LogCall(repository, info);
 
-			return false;
+			return true;
 		}
 
 		/// <summary>
@@ -341,10 +338,12 @@ namespace LL.EALogging
 		}
 
 		/// <summary>
-		/// Not logged. Returns an empty string.
+		/// Returns an empty string.
 		/// </summary>
 		public object EA_OnInitializeTechnologies(Repository repository)
 		{
+			LogCall(repository);
+
 			// http://sparxsystems.com/enterprise_architect_user_guide/9.3/automation/add-ins-and-mdg-technologies.html
 
 			return string.Empty;
@@ -353,7 +352,8 @@ namespace LL.EALogging
 		[System.Obsolete("Deprecated - refers to deleting a technology through the Resources window; this process is no longer recommended. See Deploy An MDG Technology for information of recommended methods for using technologies.", false)]
 		public bool EA_OnPreDeleteTechnology(Repository repository, EventProperties info)
 		{
-			// Not logged, unlike the other technology handlers.
+			LogCall(repository, info);
+
 			return true;
 		}
 
@@ -366,6 +366,7 @@ namespace LL.EALogging
 		[System.Obsolete("Deprecated - refers to importing a technology into the Resources window; this process is no longer recommended. See Deploy An MDG Technology for information of recommended methods for using technologies.", false)]
 		public void EA_OnImportTechnology(Repository repository, EventProperties info)
 		{
+			LogCall(repository, info);
 		}
 
 		public bool EA_OnPreActivateTechnology(Repository repository, EventProperties info)
