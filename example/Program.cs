@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 
 using EA;
-using LL.EALogging;
 
 namespace LL.EALogging.Example
 {
