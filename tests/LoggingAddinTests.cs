@@ -48,12 +48,13 @@ namespace LL.EALogging.Tests
 			foreach (MethodInfo handler in Handlers())
 			{
 				object[] arguments = Arguments(handler);
+				object[] sent = (object[])arguments.Clone();
 				string logged = Logged(() => handler.Invoke(this.addin, arguments));
 
 				Assert.Contains("Call: " + handler.Name + Environment.NewLine, logged);
 				foreach (ParameterInfo parameter in handler.GetParameters())
 				{
-					object argument = arguments[parameter.Position];
+					object argument = sent[parameter.Position];
 					string value = argument is string || argument is ValueType ? argument.ToString() : "{";
 					Assert.Contains("\t\t" + parameter.Name + " = " + value, logged);
 				}
