@@ -539,7 +539,7 @@ namespace LL.EALogging
 							// in declaration order, one for each parameter. If fewer are passed,
 							// the index goes out of range and the whole entry is dropped in the
 							// catch below.
-							builder.Append("\t\t").AppendLine(string.Join(Environment.NewLine + "\t\t", parameterList.Select((x, y) => (x.Name + " = " + GetStringValue(parameterListIn[y]))).ToArray()));
+							builder.Append("\t\t").AppendLine(string.Join(Environment.NewLine + "\t\t", parameterList.Select((parameter, index) => (parameter.Name + " = " + GetStringValue(parameterListIn[index]))).ToArray()));
 						}
 						else
 						{
